@@ -125,7 +125,7 @@ namespace IslandSanctuary
             Name = item.Name;
             Item = item;
             ItemID = item.RowId;
-            Icon = DataManager.GetImGuiTextureIcon(item.Icon);
+            Icon = IslandSanctuary.DataManager.GetImGuiTextureIcon(item.Icon);
 
             RowID = workshopItem.RowId;
             // Truncating cast; row ids above 255 wrap around.
