@@ -193,6 +193,7 @@ public sealed unsafe class Host : IDisposable
                 ImGui.GetIO().AddMouseButtonEvent(0, true);
                 Frame();
                 ImGui.GetIO().AddMouseButtonEvent(0, false);
+                Frame(); // the button acts at this frame, after the text above it was drawn
                 break;
             case "type":
                 ImGui.GetIO().AddInputCharactersUTF8(line[5..]);
