@@ -126,6 +126,14 @@ public class HeightAdjusterTests
         host.Run("/adh reset");
         Assert.Empty(host.Penumbra.Collections[borrowed].Mods);
         Assert.Equal(borrowed, host.Penumbra.Assignments[2]);
+
+        // A shared collection that is only effective for the player, not set for it, is not borrowed.
+        var (_, shared) = host.Penumbra.CreateTemporaryCollection("base", "Base");
+        CallGate.Get("Penumbra.GetCollectionForObject").Register((int index) => (true, false, (shared, "Base")));
+        host.Run("target none");
+        host.Run("/adh 1.4");
+        Assert.Empty(host.Penumbra.Collections[shared].Mods);
+        Assert.Equal("FemaleMaxSize=1.4/Midlander", Entries(host, 0));
     }
 
     [Fact]
@@ -134,6 +142,8 @@ public class HeightAdjusterTests
         using var host = Load(c => c.SetHeightToMaxOnChange = true);
         host.Run("/adh 1.5");
         Assert.Equal(100, (int)host.Glamourer.States[0]["Customize"]!["Height"]!["Value"]!);
+        host.Run("/adh 1.6");
+        Assert.Equal(50, Saved(host).LastHeight);
         host.Run("/adh reset");
         Assert.Equal(50, (int)host.Glamourer.States[0]["Customize"]!["Height"]!["Value"]!);
     }

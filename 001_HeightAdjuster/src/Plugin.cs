@@ -165,7 +165,7 @@ public sealed class Plugin : IDalamudPlugin
             // Arguments with more than one word fall through every branch and do nothing.
             if (split.Length == 1)
             {
-                if (float.TryParse(split[0], out var value))
+                if (float.TryParse(split[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 {
                     // Typed sizes below 0.1 are raised to 0.1, the same floor /smaller uses.
                     if (value < 0.1f)

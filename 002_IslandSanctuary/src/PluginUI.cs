@@ -13,7 +13,8 @@ namespace IslandSanctuary
     {
         private Configuration configuration;
         /// <summary>
-        /// Clamped to 0–35 on entry. The table reads configuration.Groove, not this field.
+        /// Starts from configuration.Groove and is clamped to 0–35 on entry. The table reads
+        /// configuration.Groove, not this field.
         /// </summary>
         private int groove;
         private Vector4 _defaultColor = new Vector4(1, 1, 1, 1);
@@ -53,6 +54,7 @@ namespace IslandSanctuary
         public PluginUI(Configuration configuration)
         {
             this.configuration = configuration;
+            this.groove = configuration.Groove;
 
         }
 
@@ -137,6 +139,7 @@ namespace IslandSanctuary
                 ImGui.InputText("##searchFilter2", ref secondSearchFilter, 256);
                 if (!ImGui.BeginTable("##Workshop", 9, ImGuiTableFlags.SizingFixedFit | ImGuiTableFlags.Hideable | ImGuiTableFlags.Reorderable | ImGuiTableFlags.Resizable))
                 {
+                    ImGui.End();
                     return;
                 }
 

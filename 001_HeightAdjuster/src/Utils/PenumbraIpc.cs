@@ -261,9 +261,10 @@ namespace HeightAdjuster.Utils
                     Guid tempCollectionId;
                     bool ownsCollection;
 
-                    // An empty Guid counts as no collection, even if the call succeeded.
-                    var (success, _, collectionPair) = getCollectionForObject.Invoke(objectIndex);
-                    if (success && collectionPair.Item1 != Guid.Empty)
+                    // Only a collection set for this player alone is borrowed; a shared effective
+                    // one is not, and an empty Guid counts as no collection.
+                    var (success, individualSet, collectionPair) = getCollectionForObject.Invoke(objectIndex);
+                    if (success && individualSet && collectionPair.Item1 != Guid.Empty)
                     {
                         // Borrow existing collection
                         tempCollectionId = collectionPair.Item1;
@@ -316,7 +317,8 @@ namespace HeightAdjuster.Utils
                 if (objectIndex == 0) //Only for local player
                 {
                     Service.configuration.IsModActive = true;
-                    Service.configuration.LastHeight = savedHeight ?? 0;
+                    // A reapply that saved no height keeps the one saved by the first apply.
+                    Service.configuration.LastHeight = savedHeight ?? Service.configuration.LastHeight;
                     Service.configuration.Save();
                 }
                 // Redraw comes after the mod and Glamourer changes so the character picks them up.

@@ -238,16 +238,17 @@ public class MainWindow : Window, IDisposable
         size = Service.configuration.size;
 
         var sliderChanged = ImGui.SliderFloat("Height Slider", ref size, minSize, 15f, "%.5f");
+        var sliderEdited  = ImGui.IsItemDeactivatedAfterEdit();
         var inputChanged  = ImGui.InputFloat ("Edit Value",    ref size, minSize, 0.1f, "%.5f");
 
         if (sliderChanged || inputChanged)
         {
             size = Math.Max(size, minSize);
             Service.configuration.size = size;
-            // Checks only the last drawn item, the input box, so slider drags update memory but
-            // save only once that box finishes an edit.
-            if (ImGui.IsItemDeactivatedAfterEdit())
-                Service.configuration.Save();
         }
+        // Edits update memory at once and are saved once the slider or the input box finishes
+        // an edit.
+        if (sliderEdited || ImGui.IsItemDeactivatedAfterEdit())
+            Service.configuration.Save();
     }
 }
