@@ -106,7 +106,7 @@ public class IslandSanctuaryTests
     {
         host.Dispose();
         var item = new TomorrowItem(null, "Average", supply, shift);
-        Assert.Equal((multiplier, tomorrow), (item.finalvalue, item.tomorrowSupply));
+        Assert.Equal((multiplier, tomorrow), (item.multiplier, item.tomorrowSupply));
     }
 
     private static double Call(object target, string method, params object[] args) =>

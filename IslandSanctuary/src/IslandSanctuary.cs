@@ -76,14 +76,14 @@ namespace IslandSanctuary
             this.commandManager = new PluginCommandManager<IslandSanctuary>(this, commands);
 
             this.Interface.UiBuilder.Draw += DrawUI;
-            this.Framework.Update += FrameworkLotteryPoll;
+            this.Framework.Update += FrameworkDemandResearchPoll;
         }
 
 
         public void Dispose()
         {
             // Remove any event handlers
-            Framework.Update -= FrameworkLotteryPoll;
+            Framework.Update -= FrameworkDemandResearchPoll;
 
             // Dispose the plugin UI
             this.PluginUi.Dispose();
@@ -119,13 +119,13 @@ namespace IslandSanctuary
             }
         }
 
-        private static bool test = true;
+        private static bool rebuildPending = true;
 
         /// <summary>
         /// Runs every frame. It rebuilds the product list once each time the demand research window
         /// appears, not on every frame it stays open.
         /// </summary>
-        private unsafe void FrameworkLotteryPoll(Framework framework)
+        private unsafe void FrameworkDemandResearchPoll(Framework framework)
         {
             try
             {
@@ -139,12 +139,12 @@ namespace IslandSanctuary
                 {
                     // Re-arm the rebuild so the next time the window opens, the values are read
                     // fresh.
-                    test = true;
+                    rebuildPending = true;
                     return;
                 }
 
                 //do the math once per next day in animation phase
-                if (test == true)
+                if (rebuildPending)
                 {
                     // Clear the rows and both sort flags together, so the Sort buttons start from
                     // the new unsorted order.
@@ -153,10 +153,10 @@ namespace IslandSanctuary
                     PluginUi.sortedTomorrow = false;
                     // Craftwork numbers are 1-based and run 1 to 50. A byte counter is enough
                     // because the bound is far below 255.
-                    for (byte i = 1; i < 51; i = (byte)(i + 1))
+                    for (byte i = 1; i < 51; i++)
                     {
-                        CraftworkSupply supply = MJIManager.Instance()->GetSupplyForCraftwork(Convert.ToByte(i));
-                        CraftworkDemandShift demandshift = MJIManager.Instance()->GetDemandShiftForCraftwork(Convert.ToByte(i));
+                        CraftworkSupply supply = MJIManager.Instance()->GetSupplyForCraftwork(i);
+                        CraftworkDemandShift demandshift = MJIManager.Instance()->GetDemandShiftForCraftwork(i);
                         string pop = popularity.getItemPopularity(MJIManager.Instance()->CurrentPopularity, i);
                         PluginLog.Debug($"{MJIManager.Instance()->CurrentPopularity} - {MJIManager.Instance()->NextPopularity}");
                         // Assumes the item at position i-1 in UIIndex order is craftwork i. Fewer
@@ -170,7 +170,7 @@ namespace IslandSanctuary
                     }
                     // Reached only if every row succeeded. After an exception the flag stays true,
                     // so the whole rebuild retries on the next frame.
-                    test = false;
+                    rebuildPending = false;
                 }
             }
             catch (OperationCanceledException)
@@ -203,7 +203,7 @@ namespace IslandSanctuary
         /// Percentages divided by 100. "Very High" is mapped to VeryHigh before parsing, because
         /// member names cannot contain a space.
         /// </summary>
-        private enum CraftPopualrityMath
+        private enum CraftPopularityMath
         {
             Low = 80,
             Average = 100,
@@ -221,10 +221,10 @@ namespace IslandSanctuary
             if (pop == "Very High") { pop = "VeryHigh"; }
 
 
-            CraftPopualrityMath math = (CraftPopualrityMath) Enum.Parse(typeof(CraftPopualrityMath), pop);
-            CraftworkSupplyMath math2 = (CraftworkSupplyMath) Enum.Parse(typeof(CraftworkSupplyMath), supply);
-            PluginLog.Debug($"{(int)math} {(int)math2} {value}");
-            return (double) (2 * (Math.Floor((((int)math / 100.0) * ((int)math2 / 100.0) * Math.Floor((value * 1.20 * 1.35))))));
+            CraftPopularityMath popularityMath = (CraftPopularityMath) Enum.Parse(typeof(CraftPopularityMath), pop);
+            CraftworkSupplyMath supplyMath = (CraftworkSupplyMath) Enum.Parse(typeof(CraftworkSupplyMath), supply);
+            PluginLog.Debug($"{(int)popularityMath} {(int)supplyMath} {value}");
+            return 2 * Math.Floor(((int)popularityMath / 100.0) * ((int)supplyMath / 100.0) * Math.Floor(value * 1.20 * 1.35));
 
         }
 

@@ -26,7 +26,7 @@ namespace IslandSanctuary
         private bool visible = false;
         /// <summary>
         /// sorted and sortedTomorrow exclude each other. Each button toggles between its ordering
-        /// and sortedList.
+        /// and orderBeforeSort.
         /// </summary>
         public bool sorted = false;
         public bool sortedTomorrow = false;
@@ -35,7 +35,7 @@ namespace IslandSanctuary
         /// Holds the order from just before the last sort press. Both buttons share it, so
         /// switching buttons snapshots an already sorted order.
         /// </summary>
-        public List<Handicraft> sortedList = new List<Handicraft>();
+        public List<Handicraft> orderBeforeSort = new List<Handicraft>();
 
         public bool Visible
         {
@@ -91,14 +91,14 @@ namespace IslandSanctuary
                     if (!sorted)
                     {
                         // Snapshot before sorting so that a second press can restore this order.
-                        sortedList = new List<Handicraft>(handiCrafts);
+                        orderBeforeSort = new List<Handicraft>(handiCrafts);
                         handiCrafts.Sort((x, y) => y.finalvalue.CompareTo(x.finalvalue));
                         sorted = true;
                         sortedTomorrow = false;
                     }
                     else
                     {
-                        handiCrafts = new List<Handicraft>(sortedList);
+                        handiCrafts = new List<Handicraft>(orderBeforeSort);
                         sorted = false;
                     }
                 }
@@ -106,23 +106,23 @@ namespace IslandSanctuary
                 {
                     if (!sortedTomorrow)
                     {
-                        sortedList = new List<Handicraft>(handiCrafts);
+                        orderBeforeSort = new List<Handicraft>(handiCrafts);
                         // Descending by tomorrow's value. The value is recomputed on every
                         // comparison, and today's popularity is passed in.
-                        handiCrafts.Sort((x, y) => calculateTomorrowValue(y.tomorrow.finalvalue, y.popularity, y.item.Value).CompareTo(calculateTomorrowValue(x.tomorrow.finalvalue, x.popularity, x.item.Value)));
+                        handiCrafts.Sort((x, y) => calculateTomorrowValue(y.tomorrow.multiplier, y.popularity, y.item.Value).CompareTo(calculateTomorrowValue(x.tomorrow.multiplier, x.popularity, x.item.Value)));
                         sortedTomorrow = true;
                         sorted = false;
                     }
                     else
                     {
-                        handiCrafts = new List<Handicraft>(sortedList);
+                        handiCrafts = new List<Handicraft>(orderBeforeSort);
                         sortedTomorrow = false;
                     }
                 }
                 ImGui.Text("Groove:");
                 ImGui.SameLine();
                 ImGui.SetNextItemWidth(ImGui.GetContentRegionAvail().X / 8);
-                if (ImGui.InputInt("##grooove", ref groove, 0, 0))
+                if (ImGui.InputInt("##groove", ref groove, 0, 0))
                 {
                     // Clamped before saving, so a typed 50 is stored as 35.
                     groove = Math.Clamp(groove, 0, 35);
@@ -163,7 +163,6 @@ namespace IslandSanctuary
                     // matches every row, so the second filter only widens the list.
                     if ((all.ToLower().Contains(firstSearchFilter.ToLower())) || ((all.ToLower().Contains(secondSearchFilter.ToLower())) && secondSearchFilter.Length != 0))
                     {
-                        Vector4 hely = _defaultColor;
                         ImGui.TableNextColumn();
                         var icon = value.item.Icon;
                         var lineHeight = ImGui.GetTextLineHeight();
@@ -171,23 +170,23 @@ namespace IslandSanctuary
                         var size2 = new Vector2(imageSize, imageSize);
                         ImGui.Image(icon.ImGuiHandle, size2);
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{value.item.Name} ({value.item.CraftingTime})");
+                        ImGui.TextColored(_defaultColor, $"{value.item.Name} ({value.item.CraftingTime})");
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, value.firstCategory + (value.secondCategory == "" ? "" : '/' + value.secondCategory));
+                        ImGui.TextColored(_defaultColor, value.firstCategory + (value.secondCategory == "" ? "" : '/' + value.secondCategory));
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{value.popularity}");
+                        ImGui.TextColored(_defaultColor, $"{value.popularity}");
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{value.supply}");
+                        ImGui.TextColored(_defaultColor, $"{value.supply}");
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{value.tomorrow.demandshift:N0}");
+                        ImGui.TextColored(_defaultColor, $"{value.tomorrow.demandshift:N0}");
                         ImGui.TableNextColumn();
                         // Groove scales the result by 1 + groove/100. Example: 156 with groove 10
                         // gives 171.6, which N0 displays as "172".
-                        ImGui.TextColored(hely, $"{(calculateFinalValue(value.supply, value.popularity, value.item.Value) * (1 + (configuration.Groove / 100.0))):N0}");
+                        ImGui.TextColored(_defaultColor, $"{(calculateFinalValue(value.supply, value.popularity, value.item.Value) * (1 + (configuration.Groove / 100.0))):N0}");
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{value.tomorrow.tomorrowSupply:N0}");
+                        ImGui.TextColored(_defaultColor, $"{value.tomorrow.tomorrowSupply:N0}");
                         ImGui.TableNextColumn();
-                        ImGui.TextColored(hely, $"{(calculateTomorrowValue(value.tomorrow.finalvalue, value.popularity, value.item.Value) * (1 + (configuration.Groove / 100.0))):N0}");
+                        ImGui.TextColored(_defaultColor, $"{(calculateTomorrowValue(value.tomorrow.multiplier, value.popularity, value.item.Value) * (1 + (configuration.Groove / 100.0))):N0}");
                     }
                 }
                 ImGui.EndTable();
@@ -199,7 +198,7 @@ namespace IslandSanctuary
         /// Private copies with the same values as in IslandSanctuary. Editing one does not change
         /// the other.
         /// </summary>
-        private enum CraftPopualrityMath
+        private enum CraftPopularityMath
         {
             Low = 80,
             Average = 100,
@@ -225,9 +224,9 @@ namespace IslandSanctuary
         {
             if (pop == "Very High") { pop = "VeryHigh"; }
 
-            CraftPopualrityMath math = (CraftPopualrityMath)Enum.Parse(typeof(CraftPopualrityMath), pop);
-            CraftworkSupplyMath math2 = (CraftworkSupplyMath)Enum.Parse(typeof(CraftworkSupplyMath), supply);
-            return 2 * Math.Floor((((int)math / 100.0) * ((int)math2 / 100.0)) * Math.Floor(value * 1.20));
+            CraftPopularityMath popularityMath = (CraftPopularityMath)Enum.Parse(typeof(CraftPopularityMath), pop);
+            CraftworkSupplyMath supplyMath = (CraftworkSupplyMath)Enum.Parse(typeof(CraftworkSupplyMath), supply);
+            return 2 * Math.Floor((((int)popularityMath / 100.0) * ((int)supplyMath / 100.0)) * Math.Floor(value * 1.20));
         }
 
         /// <summary>
@@ -237,8 +236,8 @@ namespace IslandSanctuary
         private double calculateTomorrowValue(double multi, string pop, int value)
         {
             if (pop == "Very High") { pop = "VeryHigh"; }
-            CraftPopualrityMath math = (CraftPopualrityMath)Enum.Parse(typeof(CraftPopualrityMath), pop);
-            return 2 * Math.Floor((((int)math / 100.0) * multi) * Math.Floor(value * 1.20));
+            CraftPopularityMath popularityMath = (CraftPopularityMath)Enum.Parse(typeof(CraftPopularityMath), pop);
+            return 2 * Math.Floor((((int)popularityMath / 100.0) * multi) * Math.Floor(value * 1.20));
         }
 
     }

@@ -15,9 +15,9 @@ namespace IslandSanctuary
         public readonly string popularity;
         public readonly string supply;
         public readonly string demandshift;
-        public readonly double finalvalue;
+        public readonly double multiplier;
         /// <summary>
-        /// Overwritten by calculateFinalValue; keeps "Sufficient" only when no branch there
+        /// Overwritten by calculateMultiplier; keeps "Sufficient" only when no branch there
         /// matches.
         /// </summary>
         public string tomorrowSupply = "Sufficient";
@@ -30,7 +30,7 @@ namespace IslandSanctuary
             this.demandshift = demandshift;
             // Must run after supply and demandshift are assigned, since the calculation reads them
             // and also sets tomorrowSupply.
-            this.finalvalue = calculateFinalValue();
+            this.multiplier = calculateMultiplier();
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace IslandSanctuary
         /// case, falls through to 1.0. Example: Insufficient with Skyrocketing gives 1.6 and
         /// Nonexistent tomorrow.
         /// </summary>
-        private double calculateFinalValue()
+        private double calculateMultiplier()
         {
             if (this.supply == "Sufficient")
             {
@@ -143,12 +143,12 @@ namespace IslandSanctuary
             for (int i = 4; ; i += 2)
             {
                 var id = workshopItem.ReadColumn<ushort>(i);
-                var q = workshopItem.ReadColumn<ushort>(i + 1);
-                if (q == 0)
+                var amount = workshopItem.ReadColumn<ushort>(i + 1);
+                if (amount == 0)
                 {
                     break;
                 }
-                Materials.Add((id, q));
+                Materials.Add((id, amount));
             }
         }
     }
