@@ -139,12 +139,11 @@ public sealed class Plugin : IDalamudPlugin
         var split = args.Split(" ");
         // Zero is used when nothing is targeted; the same value goes to ApplyTempMod as an object
         // index.
-        var uid = 0;
+        var objectIndex = 0;
         var target = Service.targetManager.Target;
         if (target != null)
         {
-            var objectIndex = target.ObjectIndex;
-            uid = objectIndex;
+            objectIndex = target.ObjectIndex;
         }
         if (command == "/smaller")
         {
@@ -153,12 +152,12 @@ public sealed class Plugin : IDalamudPlugin
             // upper clamp.
             if (Service.configuration.size < 0.1f) Service.configuration.size = 0.1f;
             Service.configuration.Save();
-            Service.penumbraApi.ApplyTempMod(uid,Service.configuration.size);
+            Service.penumbraApi.ApplyTempMod(objectIndex,Service.configuration.size);
         }else if (command == "/bigger")
         {
             Service.configuration.size += 0.1f;
             Service.configuration.Save();
-            Service.penumbraApi.ApplyTempMod(uid,Service.configuration.size);
+            Service.penumbraApi.ApplyTempMod(objectIndex,Service.configuration.size);
         }
         else
         {
@@ -170,15 +169,15 @@ public sealed class Plugin : IDalamudPlugin
                     // Typed sizes below 0.1 are raised to 0.1, the same floor /smaller uses.
                     if (value < 0.1f)
                         value = 0.1f;
-                    Service.penumbraApi.ApplyTempMod(uid, value);
+                    Service.penumbraApi.ApplyTempMod(objectIndex, value);
                 }
                 else if (split[0] == "reset")
                 {
                     // With a target, only that object's mod is removed; with none, every temporary
                     // mod is removed.
-                    if (uid != 0 || Service.targetManager.Target != null)
+                    if (objectIndex != 0 || Service.targetManager.Target != null)
                     {
-                        var player = Service.objectTable[uid] as IPlayerCharacter;
+                        var player = Service.objectTable[objectIndex] as IPlayerCharacter;
                         if (player != null)
                             Service.penumbraApi.RemoveTempMod(PenumbraIpc.BuildPlayerIdentity(player));
                     }

@@ -102,7 +102,7 @@ namespace HeightAdjuster.Utils
             foreach (var obj in Service.objectTable)
             {
                 if (obj is IPlayerCharacter pc && BuildPlayerIdentity(pc) == playerIdentity)
-                    return (int)obj.ObjectIndex;
+                    return obj.ObjectIndex;
             }
             return null;
         }
@@ -216,7 +216,7 @@ namespace HeightAdjuster.Utils
                     return;
                 }
 
-                // Set height to max for meaingful visuals (local player only)
+                // Set height to max for meaningful visuals (local player only)
                 if (glamState != null && objectIndex == 0 && Service.configuration.SetHeightToMaxOnChange
                     && glamState.Customize.Height?.Value != 100)
                 {
