@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>HeightAdjuster's jobs through the host, as the player and other add-ons reach them.</summary>
+/// <summary>HeightAdjuster through the host, as the player and other add-ons reach it.</summary>
 public class HeightAdjusterTests
 {
     private readonly string configRoot = Directory.CreateTempSubdirectory("height-tests-").FullName;

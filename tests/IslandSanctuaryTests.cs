@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests;
 
-/// <summary>IslandSanctuary's jobs through the host, and the rules its values rest on.</summary>
+/// <summary>IslandSanctuary's commands, poll and values through the host, and the rules its values rest on.</summary>
 public class IslandSanctuaryTests
 {
     private readonly Host host = new(Directory.CreateTempSubdirectory("island-tests-").FullName);
