@@ -61,7 +61,6 @@ namespace IslandSanctuary
             this.ChatGui = chatGui;
             this.ClientState = clientState;
             this.Framework = framework;
-            this.Interface = pluginInterface;
 
             // Get or create a configuration object
             this.Configuration = this.Interface.GetPluginConfig() as Configuration ?? new Configuration();
